@@ -13,8 +13,8 @@ internal static class ErrorLog
     {
         try
         {
-            Directory.CreateDirectory(AppInfo.DataFolder);
-            File.AppendAllText(Path.Combine(AppInfo.DataFolder, "error.log"),
+            var folder = Directory.CreateDirectory(AppInfo.DataFolder).FullName;
+            File.AppendAllText(Path.Combine(folder, "error.log"),
                 $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz} {message}{Environment.NewLine}");
         }
         catch (Exception) { }

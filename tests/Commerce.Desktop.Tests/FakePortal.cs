@@ -28,7 +28,7 @@ internal sealed class FakePortal : IDisposable
     public Uri Origin { get; }
     public string UpdateUrl => new Uri(Origin, "desktop/").ToString();
     public byte[] Package { get; } = Enumerable.Range(0, 300_000).Select(i => (byte)(i * 7)).ToArray();
-    public List<(string Path, string? Authorization, string? UserAgent)> Requests { get; } = new();
+    public List<(string? Authorization, string? UserAgent)> Requests { get; } = new();
 
     private string Feed => $$"""
         {"Assets":[{"PackageId":"Commerce.Desktop","Version":"1.1.0","Type":"Full","FileName":"{{PackageName}}","Size":{{Package.Length}}}]}
@@ -42,8 +42,8 @@ internal sealed class FakePortal : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch (Exception) { return; }
             var request = context.Request;
-            lock (Requests) Requests.Add((request.Url!.AbsolutePath, request.Headers["Authorization"], request.UserAgent));
-            var body = request.Url.AbsolutePath switch
+            lock (Requests) Requests.Add((request.Headers["Authorization"], request.UserAgent));
+            var body = request.Url!.AbsolutePath switch
             {
                 "/desktop/releases.win.json" => Encoding.UTF8.GetBytes(Feed),
                 "/desktop/" + PackageName => Package,
