@@ -170,7 +170,7 @@ internal sealed class SplashAnimation : FrameworkElement
     /// Eased progress from 0 to 1 between times a and b, held at 0 before a and at 1 after b. The
     /// caller must keep a &lt; b.
     /// </summary>
-    private static double P(double t, double a, double b) => t <= a ? 0 : t >= b ? 1 : Ease((t - a) / (b - a));
+    private static double Progress(double t, double a, double b) => t <= a ? 0 : t >= b ? 1 : Ease((t - a) / (b - a));
 
     private static double Lerp(double a, double b, double u) => a + (b - a) * u;
 
@@ -196,57 +196,57 @@ internal sealed class SplashAnimation : FrameworkElement
         if (t < Move1)
         {
             containerX = 96;
-            containerBottom = Lerp(Ground, CraneTop, P(t, Lift1, Move1));
+            containerBottom = Lerp(Ground, CraneTop, Progress(t, Lift1, Move1));
         }
         else if (t < Lower1)
         {
-            containerX = Lerp(96, 286, P(t, Move1, Lower1));
+            containerX = Lerp(96, 286, Progress(t, Move1, Lower1));
             containerBottom = CraneTop;
         }
         else if (t < Sail)
         {
             containerX = 286;
-            containerBottom = Lerp(CraneTop, ShipDeck, P(t, Lower1, Sail));
+            containerBottom = Lerp(CraneTop, ShipDeck, Progress(t, Lower1, Sail));
         }
         else if (t < Lift2)
         {
-            containerX = Lerp(286, 590, P(t, Sail, Lift2));
+            containerX = Lerp(286, 590, Progress(t, Sail, Lift2));
             containerBottom = ShipDeck;
         }
         else if (t < Move2)
         {
             containerX = 590;
-            containerBottom = Lerp(ShipDeck, CraneTop, P(t, Lift2, Move2));
+            containerBottom = Lerp(ShipDeck, CraneTop, Progress(t, Lift2, Move2));
         }
         else if (t < Lower2)
         {
-            containerX = Lerp(590, 740, P(t, Move2, Lower2));
+            containerX = Lerp(590, 740, Progress(t, Move2, Lower2));
             containerBottom = CraneTop;
         }
         else if (t < Rail)
         {
             containerX = 740;
-            containerBottom = Lerp(CraneTop, WagonDeck, P(t, Lower2, Rail));
+            containerBottom = Lerp(CraneTop, WagonDeck, Progress(t, Lower2, Rail));
         }
         else if (t < Lift3)
         {
-            containerX = Lerp(740, 970, P(t, Rail, Lift3));
+            containerX = Lerp(740, 970, Progress(t, Rail, Lift3));
             containerBottom = WagonDeck;
         }
         else if (t < Move3)
         {
             containerX = 970;
-            containerBottom = Lerp(WagonDeck, CraneTop, P(t, Lift3, Move3));
+            containerBottom = Lerp(WagonDeck, CraneTop, Progress(t, Lift3, Move3));
         }
         else if (t < Lower3)
         {
-            containerX = Lerp(970, 1098, P(t, Move3, Lower3));
+            containerX = Lerp(970, 1098, Progress(t, Move3, Lower3));
             containerBottom = CraneTop;
         }
         else if (t < Drive)
         {
             containerX = 1098;
-            containerBottom = Lerp(CraneTop, TruckDeck, P(t, Lower3, Drive));
+            containerBottom = Lerp(CraneTop, TruckDeck, Progress(t, Lower3, Drive));
         }
         else
         {
@@ -259,8 +259,8 @@ internal sealed class SplashAnimation : FrameworkElement
 
         // Ship and wagon move in the same time windows as the container so the load stays on deck.
         // Their X travel (304 for the ship, 230 for the wagon) equals the container's.
-        double shipX = Lerp(216, 520, P(t, Sail, Lift2));
-        double wagonX = Lerp(710, 940, P(t, Rail, Lift3));
+        double shipX = Lerp(216, 520, Progress(t, Sail, Lift2));
+        double wagonX = Lerp(710, 940, Progress(t, Rail, Lift3));
         // The truck stands at 1070 until Drive, then stays 28 left of the container, 1098 - 28 =
         // 1070, so it starts moving without a jump.
         double truckX = t >= Drive ? containerX - 28 : 1070;
@@ -279,8 +279,8 @@ internal sealed class SplashAnimation : FrameworkElement
             // The deck to rise from is chosen by matching lowerEnd against Sail and Rail, so a new
             // crane needs its own branch here.
             return t < liftStart
-                ? Lerp(HookRest, belt, P(t, liftStart - 0.25, liftStart))
-                : Lerp(lowerEnd == Sail ? ShipDeck - 18 : (lowerEnd == Rail ? WagonDeck - 18 : TruckDeck - 18), HookRest, P(t, lowerEnd, lowerEnd + 0.25));
+                ? Lerp(HookRest, belt, Progress(t, liftStart - 0.25, liftStart))
+                : Lerp(lowerEnd == Sail ? ShipDeck - 18 : (lowerEnd == Rail ? WagonDeck - 18 : TruckDeck - 18), HookRest, Progress(t, lowerEnd, lowerEnd + 0.25));
         }
 
         // Fades in over the first 0.15 s and out over the last 0.2 s, so the jump from t≈4.6 back
