@@ -268,7 +268,7 @@ internal sealed class SplashAnimation : FrameworkElement
         // Hook height for one crane. Between the start of its lift and the end of its lowering,
         // the hook follows the container's top (bottom minus 18). In the 0.25 s before that it
         // drops from HookRest, and in the 0.25 s after it rises back from the deck it set down on.
-        double top(double liftStart, double lowerEnd)
+        double HookHeight(double liftStart, double lowerEnd)
         {
             double belt = containerBottom - 18;
             if (t >= liftStart && t <= lowerEnd)
@@ -288,7 +288,7 @@ internal sealed class SplashAnimation : FrameworkElement
         double alpha = Math.Min(Math.Clamp(t / 0.15, 0, 1), Math.Clamp((LoopSeconds - t) / 0.2, 0, 1));
         // Each trolley waits over the pickup point, follows the container during its move, then
         // stays over the drop point. The X values must match the container's positions in Compute.
-        return new Scene(containerX, containerBottom, shipX, wagonX, truckX, t < Move1 ? 96 : t < Lower1 ? containerX : 286, t < Move2 ? 590 : t < Lower2 ? containerX : 740, t < Move3 ? 970 : t < Lower3 ? containerX : 1098, top(Lift1, Sail), top(Lift2, Rail), top(Lift3, Drive), alpha);
+        return new Scene(containerX, containerBottom, shipX, wagonX, truckX, t < Move1 ? 96 : t < Lower1 ? containerX : 286, t < Move2 ? 590 : t < Lower2 ? containerX : 740, t < Move3 ? 970 : t < Lower3 ? containerX : 1098, HookHeight(Lift1, Sail), HookHeight(Lift2, Rail), HookHeight(Lift3, Drive), alpha);
     }
 
     protected override void OnRender(DrawingContext dc)
