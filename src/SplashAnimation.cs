@@ -391,8 +391,7 @@ internal sealed class SplashAnimation : FrameworkElement
 
         // The trolley box sits on the boom at y=40, and the hook line hangs from its bottom edge
         // at 43.
-        var trolleyRect = new Rect(trolley - 6, 37, 12, 6);
-        dc.DrawRectangle(null, _main, trolleyRect);
+        dc.DrawRectangle(null, _main, new Rect(trolley - 6, 37, 12, 6));
         Line(dc, trolley, 43, trolley, hook, true);
         Line(dc, trolley - 21, hook, trolley + 21, hook);
     }
