@@ -11,10 +11,9 @@ namespace Commerce.Desktop;
 internal sealed class SplashAnimation : FrameworkElement
 {
     /// <summary>
-    /// Must equal End, otherwise the truck phase would be cut off or the loop would hold its last
-    /// frame.
+    /// Equals End, so the truck phase is neither cut off nor held on its last frame.
     /// </summary>
-    public const double LoopSeconds = 4.6;
+    public const double LoopSeconds = End;
     public const double StaticFrameTime = 1.55;
 
     private const double ViewW = 480;
